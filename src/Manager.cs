@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using StreamTv2;
 using TvControl;
@@ -94,6 +95,7 @@ namespace TimeShifting
         /// Called when a client has disconnected
         /// </summary>
         /// <param name="clientId">Client's ID</param>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void ClientDisconnected(string clientId)
         {
             // Stays null when the client never registered a channel, so the Values check below
@@ -163,6 +165,7 @@ namespace TimeShifting
         /// <param name="media">Out. Stream with the already processed media</param>
         /// <param name="mime">Out. Mime Type of the medias</param>
         /// <returns>Status of the process</returns>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public ErrorCode Process(string clientId, RequestDetails details, out Stream media, out string mime)
         {
             try
@@ -198,10 +201,11 @@ namespace TimeShifting
                 // un TS nos devolveria false pero NO siempre es asi, con lo que provoca errores
                 // de codificacion, en esta primera vuelta NO PUEDE HABER OTROS TvStreams listos
                 // para procesar el cambio de canal.
-                if (!channelsTimeshifting.ContainsKey(channel.ToString()))
+                if (!channelsTimeshifting.ContainsKey(channel.ToString()) && !users.ContainsKey(clientId))
                 {
                     // Only the first viewer of a channel starts time-shifting; later viewers reuse
-                    // the stored user, so one tuner serves all of them.
+                    // the stored user, so one tuner serves all of them. A client that is already
+                    // registered starts none, since the add below refuses it.
                     User user = new User(clientId, false);
 
                     if (controller.StartTimeShifting(ref user, channel, out VirtualCard card) != TvResult.Succeeded) 

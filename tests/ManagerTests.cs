@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Web;
 using StreamTv2;
 using TvControl;
@@ -71,8 +72,10 @@ namespace TimeShifting.Tests
             Assert.Equal(ErrorCode.ContentRequestNotProcessed, Process("a", "Format=flv", out Stream media, out string mime));
             Assert.Equal(ErrorCode.ContentRequestNotProcessed, Process("a", "ChannelId=abc", out media, out mime));
             Assert.Equal(ErrorCode.ServiceUnavailable, Process("a", "ChannelId=9", out media, out mime));
-            Watch("a", 1, out media);
+            string file = Watch("a", 1, out media);
             Assert.Equal(ErrorCode.ServiceUnavailable, Process("a", "ChannelId=1", out media, out mime));
+            Assert.Equal(ErrorCode.ServiceUnavailable, Process("a", "ChannelId=2", out media, out mime));
+            Assert.True(File.Exists(file));
         }
 
         [Fact]
@@ -88,8 +91,9 @@ namespace TimeShifting.Tests
         [Fact]
         public void ViewersShareOneTunerUntilTheLastLeaves()
         {
-            string file = Watch("a", 2, out Stream first);
-            Assert.Equal(file, Watch("b", 2, out Stream second));
+            Task<string> first = Task.Run(() => Watch("a", 2, out Stream media));
+            string file = Watch("b", 2, out Stream second);
+            Assert.Equal(file, first.Result);
             manager.ClientDisconnected("a");
             ReadBytes(second, 188 * 100);
             Assert.True(File.Exists(file));
